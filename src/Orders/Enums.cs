@@ -1,0 +1,11 @@
+namespace GALREVAN.BaseService.Entities.Enums;
+
+public enum OrderStatusEnum
+{
+    New, Confirmed, Completed, Cancelled
+}
+
+public enum PaymentStatusEnum
+{
+    Pending, Processing, Paid, Failed
+}
