@@ -20,9 +20,10 @@ public abstract class ApiControllerBase : ControllerBase
             !Guid.TryParse(Request.Headers["X-Application-Id"], out var applicationId))
             return Unauthorized();
 
+        Guid? appId = Guid.TryParse(Request.Headers["X-App-Id"], out var id) ? id : null;
         try
         {
-            var result = await func(new RequestUser { UserId = userId, ApplicationId = applicationId }, null);
+            var result = await func(new RequestUser { UserId = userId, ApplicationId = applicationId }, appId);
             if (result == null) return NotFound();
             if (typeof(T).IsGenericType && typeof(T).GetGenericTypeDefinition() == typeof(ResponsePagination<>))
                 return Ok(result);

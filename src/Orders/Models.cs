@@ -45,7 +45,7 @@ public class OrderPayment : OrderPaymentFields
 public class BaseOrderQueryModel
 {
     public string? Type { get; set; }
-    public string Sort { get; set; } = "";
+    public string? Sort { get; set; }
     public int PageSize { get; set; }
     public int CurrentPage { get; set; }
     public Guid ApplicationId { get; set; }

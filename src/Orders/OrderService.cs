@@ -22,8 +22,7 @@ public class OrderService : IOrderService
 
     public OrderService(IConfiguration configuration)
     {
-        var json = File.ReadAllText(configuration["OrdersFile"]!);
-        _orders = JsonSerializer.Deserialize<List<OrderGroup>>(json, JsonSerializerOptions.Web)!;
+        _orders = JsonSerializer.Deserialize<List<OrderGroup>>(File.ReadAllText(configuration["OrdersFile"]!), JsonSerializerOptions.Web)!;
     }
 
     public Task<ResponsePagination<OrderGroup>> GetAllAsync(Guid appId, BaseOrderQueryModel query)

@@ -22,8 +22,7 @@ public class PaymentService : IPaymentService
     public async Task<OrderPayment> SaveAsync(Guid appId, OrderPayment payment, Guid userId)
     {
         var user = new RequestUser { UserId = userId, ApplicationId = appId };
-        var saved = await _orderService.SaveOrderPaymentsAsync(appId, payment.OrderId, payment.OrderFormId, [payment], user);
-        return saved.First();
+        return (await _orderService.SaveOrderPaymentsAsync(appId, payment.OrderId, payment.OrderFormId, [payment], user)).First();
     }
 }
 
