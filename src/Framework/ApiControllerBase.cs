@@ -7,11 +7,8 @@ namespace GALREVAN.Framework.ApiUtils.Controllers;
 
 public abstract class ApiControllerBase : ControllerBase
 {
-    private readonly ILogger _logger;
-
     protected ApiControllerBase(ILogger logger)
     {
-        _logger = logger;
     }
 
     protected async Task<IActionResult> ExecuteFunction<T>(Func<RequestUser, Guid?, Task<T>> func)
@@ -20,10 +17,9 @@ public abstract class ApiControllerBase : ControllerBase
             !Guid.TryParse(Request.Headers["X-Application-Id"], out var applicationId))
             return Unauthorized();
 
-        Guid? appId = Guid.TryParse(Request.Headers["X-App-Id"], out var id) ? id : null;
         try
         {
-            var result = await func(new RequestUser { UserId = userId, ApplicationId = applicationId }, appId);
+            var result = await func(new RequestUser { UserId = userId, ApplicationId = applicationId }, null);
             if (result == null) return NotFound();
             if (typeof(T).IsGenericType && typeof(T).GetGenericTypeDefinition() == typeof(ResponsePagination<>))
                 return Ok(result);
@@ -31,7 +27,6 @@ public abstract class ApiControllerBase : ControllerBase
         }
         catch (Exception exception)
         {
-            _logger.LogError(exception, "Request failed");
             return BadRequest(new ResponseObject<T> { Message = exception.Message });
         }
     }

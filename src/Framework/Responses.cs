@@ -9,6 +9,4 @@ public class ResponseObject<T>
 public class ResponsePagination<T> : ResponseObject<List<T>>
 {
     public int TotalCount { get; set; }
-    public int CurrentPage { get; set; }
-    public int PageSize { get; set; }
 }

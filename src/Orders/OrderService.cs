@@ -1,7 +1,7 @@
 using System.Linq.Dynamic.Core;
-using System.Text.Json;
 using GALREVAN.Framework.ApiUtils.Authentication;
 using GALREVAN.Framework.ApiUtils.Responses;
+using Newtonsoft.Json;
 
 namespace GALREVAN.BaseOrderService.Business;
 
@@ -20,9 +20,9 @@ public class OrderService : IOrderService
 {
     private readonly List<OrderGroup> _orders;
 
-    public OrderService(IConfiguration configuration)
+    public OrderService()
     {
-        _orders = JsonSerializer.Deserialize<List<OrderGroup>>(File.ReadAllText(configuration["OrdersFile"]!), JsonSerializerOptions.Web)!;
+        _orders = JsonConvert.DeserializeObject<List<OrderGroup>>(File.ReadAllText("orders.json"))!;
     }
 
     public Task<ResponsePagination<OrderGroup>> GetAllAsync(Guid appId, BaseOrderQueryModel query)
@@ -35,7 +35,7 @@ public class OrderService : IOrderService
         return Task.FromResult(new ResponsePagination<OrderGroup>
         {
             Data = orders.Skip((query.CurrentPage - 1) * query.PageSize).Take(query.PageSize).ToList(),
-            TotalCount = orders.Count(), CurrentPage = query.CurrentPage, PageSize = query.PageSize
+            TotalCount = orders.Count()
         });
     }
 
