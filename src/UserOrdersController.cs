@@ -77,7 +77,7 @@ public class UserOrdersController : ApiControllerBase
         var rs = await ExecuteFunction(async (actor, appId) =>
         {
             var realAppId = appId ?? actor.ApplicationId;
-            var rs = await _orderService.FindAsync(realAppId, id);
+            var rs = await _orderService.FindAsync(realAppId, id, actor);
             return rs;
         });
         return rs;
@@ -90,7 +90,7 @@ public class UserOrdersController : ApiControllerBase
         var rs = await ExecuteFunction(async (actor, appId) =>
         {
             var realAppId = appId ?? actor.ApplicationId;
-            var rs = await _orderService.FindOrderPaymentAsync(realAppId, id);
+            var rs = await _orderService.FindOrderPaymentAsync(realAppId, id, actor);
             return rs;
         });
         return rs;
@@ -161,7 +161,7 @@ public class UserOrdersController : ApiControllerBase
         var rs = await ExecuteFunction(async (actor, applicationId) =>
         {
             var realAppId = applicationId ?? actor.ApplicationId;
-            var paymentOrder = await _orderService.FindAsync(realAppId, orderId);
+            var paymentOrder = await _orderService.FindAsync(realAppId, orderId, actor);
             var payment = paymentOrder.GetOrCreateFirstPayment();
 
             if (!string.IsNullOrEmpty(model.Description)) payment.Description = model.Description;
@@ -208,7 +208,7 @@ public class UserOrdersController : ApiControllerBase
         var rs = await ExecuteFunction(async (actor, applicationId) =>
         {
             var realAppId = applicationId ?? actor.ApplicationId;
-            var paymentOrder = await _orderService.FindAsync(realAppId, orderId);
+            var paymentOrder = await _orderService.FindAsync(realAppId, orderId, actor);
             var payment = paymentOrder.GetOrCreateFirstPayment();
 
             if (model.PaymentMethodId.HasValue) payment.PaymentMethodId = model.PaymentMethodId.Value;

@@ -44,19 +44,21 @@ public class UserOrdersControllerTests
     {
         Assert.Equal(Order1, Orders + (await Send<OrderGroup>("GET", Order1)).Id);
         Assert.Equal("card", (await Send<OrderPayment>("GET", Orders + "payments/" + Payment1)).PaymentMethodName);
-        await Send<object>("GET", Orders + Guid.Empty, status: 404);
         _client.DefaultRequestHeaders.Remove("X-User-Id");
         await Send<object>("GET", Order1, status: 401);
+        _client.DefaultRequestHeaders.Add("X-User-Id", Guid.NewGuid().ToString());
+        foreach (var (method, url, status) in new[] { ("GET", Order1, 404), ("GET", Orders + "payments/" + Payment1, 404),
+            ("PATCH", Order1 + "/payments", 400), ("PUT", Order1 + "/process-payment", 400), ("POST", Order1 + Form, 400) })
+            await Send<object>(method, url, status: status);
     }
 
     [Fact]
-    public async Task CreateAndReplacePayment_UnknownOrderFails()
+    public async Task CreateAndReplacePayment()
     {
         await Send<object>("POST", Order1 + Form, new { description = "added" });
         await Send<object>("PUT", $"{Order1}{Form}/{Payment1}", new { description = "new" });
         var payments = (await Send<OrderGroup>("GET", Order1)).Payments;
         Assert.Equal(["new", "added"], payments.Select(payment => payment.Description));
-        await Send<object>("POST", Orders + Guid.Empty + Form, status: 400);
     }
 
     [Fact]

@@ -8,8 +8,8 @@ namespace GALREVAN.BaseOrderService.Business;
 public interface IOrderService
 {
     Task<ResponsePagination<OrderGroup>> GetAllAsync(Guid appId, BaseOrderQueryModel query);
-    Task<OrderGroup?> FindAsync(Guid appId, Guid id);
-    Task<OrderPayment?> FindOrderPaymentAsync(Guid appId, Guid paymentId);
+    Task<OrderGroup?> FindAsync(Guid appId, Guid id, RequestUser? user = null);
+    Task<OrderPayment?> FindOrderPaymentAsync(Guid appId, Guid paymentId, RequestUser user);
     Task<OrderPayment[]> SaveOrderPaymentsAsync(Guid appId, Guid orderId, Guid orderFormId,
         OrderPayment[] payments, RequestUser user);
     Task<OrderPayment[]> PatchUpdateOrderPaymentsByOrderAsync(Guid appId, Guid orderId,
@@ -39,17 +39,18 @@ public class OrderService : IOrderService
         });
     }
 
-    public Task<OrderGroup?> FindAsync(Guid appId, Guid id) =>
-        Task.FromResult(_orders.FirstOrDefault(order => order.ApplicationId == appId && order.Id == id));
+    public Task<OrderGroup?> FindAsync(Guid appId, Guid id, RequestUser? user) =>
+        Task.FromResult(_orders.FirstOrDefault(order => order.ApplicationId == appId && order.Id == id
+            && (user == null || order.CustomerId == user.UserId.ToString())));
 
-    public Task<OrderPayment?> FindOrderPaymentAsync(Guid appId, Guid paymentId) =>
-        Task.FromResult(_orders.Where(order => order.ApplicationId == appId)
+    public Task<OrderPayment?> FindOrderPaymentAsync(Guid appId, Guid paymentId, RequestUser user) =>
+        Task.FromResult(_orders.Where(order => order.ApplicationId == appId && order.CustomerId == user.UserId.ToString())
             .SelectMany(order => order.Payments).FirstOrDefault(payment => payment.PaymentId == paymentId));
 
     public async Task<OrderPayment[]> SaveOrderPaymentsAsync(Guid appId, Guid orderId, Guid orderFormId,
         OrderPayment[] payments, RequestUser user)
     {
-        var order = await FindAsync(appId, orderId) ?? throw new KeyNotFoundException("Order not found");
+        var order = await FindAsync(appId, orderId, user) ?? throw new KeyNotFoundException("Order not found");
         foreach (var payment in payments)
         {
             (payment.OrderId, payment.OrderFormId) = (orderId, orderFormId);
@@ -65,7 +66,7 @@ public class OrderService : IOrderService
     public async Task<OrderPayment[]> PatchUpdateOrderPaymentsByOrderAsync(Guid appId, Guid orderId,
         BaseOrderPaymentPatchUpdateModel[] models, RequestUser user)
     {
-        var order = await FindAsync(appId, orderId) ?? throw new KeyNotFoundException("Order not found");
+        var order = await FindAsync(appId, orderId, user) ?? throw new KeyNotFoundException("Order not found");
         return models.Select(model =>
         {
             var payment = order.Payments.FirstOrDefault(stored => stored.PaymentId == model.PaymentId)
