@@ -62,9 +62,7 @@ public class UserOrdersController : ApiControllerBase
             queryModel.CustomerId = user.UserId.ToString();
             if (statusObj.HasValue) queryModel.StatusObj = statusObj;
 
-            var result = await _orderService.GetAllAsync(realAppId, queryModel);
-
-            return result;
+            return await _orderService.GetAllAsync(realAppId, queryModel);
         });
 
         return rs;
@@ -77,8 +75,7 @@ public class UserOrdersController : ApiControllerBase
         var rs = await ExecuteFunction(async (actor, appId) =>
         {
             var realAppId = appId ?? actor.ApplicationId;
-            var rs = await _orderService.FindAsync(realAppId, id, actor);
-            return rs;
+            return await _orderService.FindAsync(realAppId, id, actor);
         });
         return rs;
     }
@@ -90,8 +87,7 @@ public class UserOrdersController : ApiControllerBase
         var rs = await ExecuteFunction(async (actor, appId) =>
         {
             var realAppId = appId ?? actor.ApplicationId;
-            var rs = await _orderService.FindOrderPaymentAsync(realAppId, id, actor);
-            return rs;
+            return await _orderService.FindOrderPaymentAsync(realAppId, id, actor);
         });
         return rs;
     }
@@ -145,9 +141,8 @@ public class UserOrdersController : ApiControllerBase
             var realAppId = applicationId ?? actor.ApplicationId;
             model.PaymentId = id;
             model.CustomerId = actor.UserId.ToString();
-            var rs = await _orderService.PatchUpdateOrderPaymentsByOrderAsync(realAppId, orderId, new[] { model },
+            return await _orderService.PatchUpdateOrderPaymentsByOrderAsync(realAppId, orderId, new[] { model },
                 actor);
-            return rs;
         });
 
         return rs;
@@ -193,9 +188,7 @@ public class UserOrdersController : ApiControllerBase
 
             if (model.MetadataContentObjs != null) payment.MetadataContentObjs = model.MetadataContentObjs;
 
-            var rs = await _paymentService.SaveAsync(realAppId, payment, actor.UserId);
-
-            return rs;
+            return await _paymentService.SaveAsync(realAppId, payment, actor.UserId);
         });
 
         return rs;
@@ -217,9 +210,7 @@ public class UserOrdersController : ApiControllerBase
 
             payment.SubmittedUserId = actor.UserId.ToString();
 
-            var rs = await _paymentProcessor.ProcessPayment(paymentOrder, payment);
-
-            return rs;
+            return await _paymentProcessor.ProcessPayment(paymentOrder, payment);
         });
 
         return rs;
