@@ -102,9 +102,9 @@ public class UserOrdersController : ApiControllerBase
         var rs = await ExecuteFunction(async (user, appId) =>
         {
             var realAppId = appId ?? user.ApplicationId;
-            var order = await _orderService.SaveOrderPaymentsAsync(realAppId, orderId, orderFormId, new[] { model },
+            var payments = await _orderService.SaveOrderPaymentsAsync(realAppId, orderId, orderFormId, new[] { model },
                 user);
-            return order.FirstOrDefault();
+            return payments.FirstOrDefault();
         });
         return rs;
     }
@@ -122,10 +122,10 @@ public class UserOrdersController : ApiControllerBase
             var realAppId = appId ?? user.ApplicationId;
             model.PaymentId = id;
             model.CustomerId = user.UserId.ToString();
-            var order = await _orderService.SaveOrderPaymentsAsync(realAppId, orderId, orderFormId, new[] { model },
+            var payments = await _orderService.SaveOrderPaymentsAsync(realAppId, orderId, orderFormId, new[] { model },
                 user);
 
-            return order.FirstOrDefault();
+            return payments.FirstOrDefault();
         });
         return rs;
     }
