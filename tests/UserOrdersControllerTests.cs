@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using GALREVAN.BaseOrderService.Business;
+using GALREVAN.BaseService.Entities.Enums;
 using GALREVAN.Framework.ApiUtils.Responses;
 using GALREVAN.PaymentService.Business;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -64,9 +65,9 @@ public class UserOrdersControllerTests
     [Fact]
     public async Task PatchPaymentAndFirstPayment()
     {
-        var patch = new { description = "x", statusObj = 2 };
+        var patch = new { description = "x", statusObj = PaymentStatusEnum.Paid };
         var patched = (await Send<List<OrderPayment>>("PATCH", $"{Order1}/payments/{Payment1}", patch)).Single();
-        Assert.Equal(("x", "card", 2), (patched.Description, patched.PaymentMethodName, (int)patched.StatusEnumObj));
+        Assert.Equal(("x", "card", PaymentStatusEnum.Paid), (patched.Description, patched.PaymentMethodName, patched.StatusEnumObj));
         await Send<object>("PATCH", Order2 + "/payments", patch);
         Assert.Equal("x", (await Send<OrderGroup>("GET", Order2)).Payments.Single().Description);
     }
@@ -77,7 +78,7 @@ public class UserOrdersControllerTests
         var result = await Send<PaymentProcessingResult>("PUT", Order1 + "/process-payment");
         var callback = $"{Order1}/process-callback/{Payment1}/{App}";
         Assert.Contains(Uri.EscapeDataString(callback), result.RedirectUrl);
-        Assert.Equal(1, (int)result.Payment!.StatusEnumObj);
+        Assert.Equal(PaymentStatusEnum.Processing, result.Payment!.StatusEnumObj);
         Assert.EndsWith("Failed", (await _client.GetAsync(callback)).Headers.Location?.Query);
         PaymentGateway.MarkPaid(result.Payment.TransactionId!);
         Assert.EndsWith("Paid", (await _client.GetAsync(callback)).Headers.Location?.Query);
